@@ -135,11 +135,12 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Project
                 .ToArray();
 
             // A separator is appended after the drive segment because Path.Combine("C:", "A")
-            // yields the drive-relative "C:A". If no segments are shared the result is empty, and
-            // the constructor then rejects it.
+            // yields the drive-relative "C:A"; the empty first segment of a rooted Unix path
+            // becomes the root "/" the same way. If no segments are shared the result is empty,
+            // and the constructor then rejects it.
             return Path.Combine(values.TakeWhile((segment, i) =>
                     otherEntries.All(s => s.Length > i && segment.Equals(s[i], StringComparison.OrdinalIgnoreCase)))
-                .Select(s => s.EndsWith(":") ? $"{s}{Path.DirectorySeparatorChar}" : s)
+                .Select((s, i) => s.EndsWith(":") || i == 0 && s.Length == 0 ? $"{s}{Path.DirectorySeparatorChar}" : s)
                 .ToArray());
         }
     }

@@ -1,0 +1,9 @@
+using System;
+
+namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.EntityStorage
+{
+    public interface IBizEndpointProvider
+    {
+        Uri GetMainServerAddress();
+    }
+}

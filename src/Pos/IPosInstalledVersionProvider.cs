@@ -1,0 +1,7 @@
+namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
+{
+    public interface IPosInstalledVersionProvider
+    {
+        PosInstallationInfo GetInstalled();
+    }
+}
