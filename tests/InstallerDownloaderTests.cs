@@ -19,6 +19,26 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Tests
         private string Prepare(FakeServer server, CancellationToken cancellationToken = default) =>
             Downloader(server).PrepareInstallerAsync(InstallerUrl, "abc", null, cancellationToken).Result;
 
+        /// <summary>
+        /// The host shuts down while the second chunk is requested.
+        /// </summary>
+        private string PrepareInterruptedAfterFirstChunk()
+        {
+            var shutdown = new CancellationTokenSource();
+            return Prepare(
+                new FakeServer(request =>
+                {
+                    if (RangeStart(request) != "0")
+                    {
+                        shutdown.Cancel();
+                        shutdown.Token.ThrowIfCancellationRequested();
+                    }
+
+                    return FakeServer.Range(request, installer);
+                }),
+                shutdown.Token);
+        }
+
         private static string RangeStart(HttpRequestMessage request) => request.Headers.Range.Ranges.Single().From.ToString();
 
         [Fact]
@@ -38,18 +58,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Tests
         [Fact]
         public void Prepare_InterruptedAfterChunk_ResumesFromSavedState()
         {
-            var interruption = new CancellationTokenSource();
-            var first = new FakeServer(request =>
-            {
-                if (RangeStart(request) != "0")
-                {
-                    interruption.Cancel();
-                    interruption.Token.ThrowIfCancellationRequested();
-                }
-
-                return FakeServer.Range(request, installer);
-            });
-            Assert.Null(Prepare(first, interruption.Token));
+            Assert.Null(PrepareInterruptedAfterFirstChunk());
 
             var second = new FakeServer(request => FakeServer.Range(request, installer));
             Assert.Equal(InstallerPath, Prepare(second));
@@ -60,17 +69,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Tests
         [Fact]
         public void Prepare_TotalLengthChanged_DropsPartsAndStartsOver()
         {
-            var interruption = new CancellationTokenSource();
-            Prepare(new FakeServer(request =>
-            {
-                if (RangeStart(request) != "0")
-                {
-                    interruption.Cancel();
-                    interruption.Token.ThrowIfCancellationRequested();
-                }
-
-                return FakeServer.Range(request, installer);
-            }), interruption.Token);
+            PrepareInterruptedAfterFirstChunk();
             byte[] changed = SignedInstaller(ChunkSize + 7);
 
             Assert.Null(Prepare(new FakeServer(request => FakeServer.Range(request, changed))));
