@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Tests
         [Fact]
         public void Dispose_WhileWaitingForUpdateTime_CancelsCheckWithoutShutdown()
         {
-            using (StartPosAndBizServer(DateTime.UtcNow.AddMinutes(10)))
+            using (StartPosAndBizServer(DateTime.UtcNow.AddMinutes(1)))
             {
                 IFrontPlugin plugin = Host.LoadPlugin();
                 Assert.True(SpinWait(() => LogText.Contains("Update scheduled")), LogText);
