@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Tests
             using (StartPosAndBizServer(DateTime.UtcNow.AddMinutes(1)))
             {
                 IFrontPlugin plugin = Host.LoadPlugin();
-                Assert.True(SpinWait(() => LogText.Contains("Update scheduled")), LogText);
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => LogText.Contains("Update scheduled"), TimeSpan.FromSeconds(30)), LogText);
 
                 plugin.Dispose();
             }
@@ -98,7 +98,5 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Tests
             CreateEntitiesDb($"<settings><mainServerAddress>http://127.0.0.1:{BizPort}</mainServerAddress></settings>");
             return new BizServer.BizServer(BizPort, CrmId, SignedPePath, utcTimeToUpdate);
         }
-
-        private static bool SpinWait(Func<bool> condition) => System.Threading.SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(30));
     }
 }
