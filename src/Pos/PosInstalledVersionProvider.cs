@@ -107,8 +107,9 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
             }
           }
         }
-        catch
+        catch (Exception ex)
         {
+          this.logger.LogWarning(ex, "Failed to detect Pos installation via the service registry. brand={Brand}.", (object) brand);
         }
       }
       return (PosInstallationInfo) null;
