@@ -22,8 +22,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     private ILogger<InstallerDownloader> logger;
     private IAuthenticodeVerifier authenticodeVerifier;
     /// <summary>
-    /// 4 MiB (4194304 bytes) per Range request; the same literal is repeated in DownloadAsync and
-    /// DownloadChunkAsync, so a change must be made in all places.
+    /// 4 MiB (4194304 bytes) per Range request.
     /// </summary>
     private const int DownloadChunkSizeBytes = 4194304;
     private const int DownloadChunkMaxAttempts = 3;
@@ -166,7 +165,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         {
           if (state.DownloadedBytes > 0L)
             this.logger.LogInformation("Resuming installer download: URL {Url}, offset {Offset}", (object) url, (object) state.DownloadedBytes);
-          byte[] buffer = new byte[4194304];
+          byte[] buffer = new byte[DownloadChunkSizeBytes];
           long downloadedBytes = state.DownloadedBytes;
           long? totalBytes = state.TotalBytes;
           // Loops until the total is known from the first response and every byte has been
@@ -174,7 +173,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
           while (!totalBytes.HasValue || downloadedBytes < totalBytes.GetValueOrDefault() && totalBytes.HasValue)
           {
             bool downloaded = false;
-            for (int attempt = 1; attempt <= 3; ++attempt)
+            for (int attempt = 1; attempt <= DownloadChunkMaxAttempts; ++attempt)
             {
               try
               {
@@ -207,8 +206,8 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
               catch (Exception ex)
               {
                 fileStream.SetLength(downloadedBytes);
-                this.logger.LogError(ex, "Installer chunk download failed: URL {Url}, range {Start}-{End}, attempt {Attempt}/{MaxAttempts}", (object) url, (object) downloadedBytes, (object) (downloadedBytes + 4194304L - 1L), (object) attempt, (object) 3);
-                if (attempt < 3)
+                this.logger.LogError(ex, "Installer chunk download failed: URL {Url}, range {Start}-{End}, attempt {Attempt}/{MaxAttempts}", (object) url, (object) downloadedBytes, (object) (downloadedBytes + DownloadChunkSizeBytes - 1L), (object) attempt, (object) DownloadChunkMaxAttempts);
+                if (attempt < DownloadChunkMaxAttempts)
                 {
                   // Back-off of 2 s then 4 s between the three attempts; there is no wait after
                   // the last one.
@@ -253,7 +252,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url))
       {
         // Requests offset..offset+4194303; the server clips the end at the file's last byte.
-        request.Headers.Range = new RangeHeaderValue(new long?(offset), new long?(offset + 4194304L - 1L));
+        request.Headers.Range = new RangeHeaderValue(new long?(offset), new long?(offset + DownloadChunkSizeBytes - 1L));
         HttpResponseMessage response = await this.installerHttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         try
         {
@@ -270,8 +269,8 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
           long chunkLength = contentRange.To.Value - offset + 1L;
           // For example, a 10,000,000-byte file at offset 8,388,608 must end at byte 9,999,999,
           // giving a 1,611,392-byte chunk.
-          long expectedEnd = Math.Min(offset + 4194304L - 1L, totalBytes - 1L);
-          if (chunkLength <= 0L || chunkLength > 4194304L || contentRange.To.Value != expectedEnd)
+          long expectedEnd = Math.Min(offset + DownloadChunkSizeBytes - 1L, totalBytes - 1L);
+          if (chunkLength <= 0L || chunkLength > DownloadChunkSizeBytes || contentRange.To.Value != expectedEnd)
             throw new InvalidDataException(string.Format("Unexpected Content-Range: {0}.", (object) contentRange));
           // Writes at the requested offset, not at the stream's current position.
           destination.Position = offset;
