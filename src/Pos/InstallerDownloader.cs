@@ -56,17 +56,15 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     /// </summary>
     internal bool IsInstallerReady(string signature, string installerPath)
     {
-      InstallerDownloader.InstallerDownloadState state = InstallerDownloader.ReadDownloadState(installerPath + ".json");
+      InstallerDownloadState state = ReadDownloadState(installerPath + ".json");
       // Ready only when the state file names the same signature, the recorded total is known and
       // fully downloaded, and the final file exists.
-      if (state == null || !(state.Signature == signature) || !state.TotalBytes.HasValue || state.TotalBytes.Value != state.DownloadedBytes || !File.Exists(installerPath))
+      if (state == null || state.Signature != signature || !state.TotalBytes.HasValue || state.TotalBytes.Value != state.DownloadedBytes || !File.Exists(installerPath))
         return false;
       long length = new FileInfo(installerPath).Length;
-      long? nullable = state.TotalBytes;
-      long valueOrDefault = nullable.GetValueOrDefault();
       // The file on disk must also match the recorded total, so a truncated or replaced file is
       // never reported as ready.
-      return length == valueOrDefault & nullable.HasValue;
+      return length == state.TotalBytes;
     }
 
     /// <summary>Скачивает установщик с сервера по нужной ссылке по частям.</summary>
@@ -75,7 +73,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       Uri installerUrl,
       string signature,
       string installerPath = null,
-      CancellationToken cancellationToken = default (CancellationToken))
+      CancellationToken cancellationToken = default)
     {
       if (installerPath == null)
         installerPath = this.GetInstallerPath();
@@ -84,7 +82,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       // A ready file is still checked for an Authenticode signature before it is reused.
       if (this.IsInstallerReady(signature, installerPath) && this.authenticodeVerifier.HasAuthenticodeSignature(installerPath))
       {
-        this.logger.LogInformation("Existing installer is ready: installerPath={InstallerPath}.", (object) installerPath);
+        this.logger.LogInformation("Existing installer is ready: installerPath={InstallerPath}.", installerPath);
         return installerPath;
       }
       try
@@ -93,11 +91,11 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         // a partial one.
         if (File.Exists(installerPath))
           File.Delete(installerPath);
-        this.logger.LogInformation("Downloading installer: url={InstallerUrl}.", (object) installerUrl);
+        this.logger.LogInformation("Downloading installer: url={InstallerUrl}.", installerUrl);
         if (!await this.DownloadAsync(installerUrl, signature, installerPath, cancellationToken))
         {
-          this.logger.LogError("Download failed: url={InstallerUrl}.", (object) installerUrl);
-          return (string) null;
+          this.logger.LogError("Download failed: url={InstallerUrl}.", installerUrl);
+          return null;
         }
         // Only the ".parts" file is checked; it is renamed to the final path after it passes, so
         // the final path never holds an unsigned file from this download.
@@ -105,18 +103,18 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         {
           File.Delete(incompleteInstallerPath);
           File.Delete(incompleteStatePath);
-          this.logger.LogError("File authenticode signature verification failed: path={InstallerPath}.", (object) incompleteInstallerPath);
-          return (string) null;
+          this.logger.LogError("File authenticode signature verification failed: path={InstallerPath}.", incompleteInstallerPath);
+          return null;
         }
         // File.Move throws if the target exists; the delete above keeps that from happening on a
         // normal run.
         File.Move(incompleteInstallerPath, installerPath);
-        this.logger.LogInformation("Download complete: installerPath={InstallerPath}.", (object) installerPath);
+        this.logger.LogInformation("Download complete: installerPath={InstallerPath}.", installerPath);
       }
       catch (Exception ex)
       {
         this.logger.LogError(ex, "Download failed.");
-        return (string) null;
+        return null;
       }
       return installerPath;
     }
@@ -135,7 +133,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       }
       catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
       {
-        this.logger.LogWarning(ex, "Failed to delete installer temporary directory: {TempRoot}", (object) tempRoot);
+        this.logger.LogWarning(ex, "Failed to delete installer temporary directory: {TempRoot}", tempRoot);
       }
     }
 
@@ -154,42 +152,42 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
         // A null state means the ".parts" and ".json" files disagree; both are deleted and the
         // download starts from zero.
-        InstallerDownloader.InstallerDownloadState state = InstallerDownloader.LoadDownloadState(signature, incompletePath, statePath);
+        InstallerDownloadState state = LoadDownloadState(signature, incompletePath, statePath);
         if (state == null)
         {
-          InstallerDownloader.DeleteIncompleteInstaller(incompletePath, statePath);
-          state = new InstallerDownloader.InstallerDownloadState(signature, new long?(), 0L);
+          DeleteIncompleteInstaller(incompletePath, statePath);
+          state = new InstallerDownloadState(signature, null, 0L);
         }
         // Create truncates for a fresh start; Open keeps the bytes already written for a resume.
         using (FileStream fileStream = new FileStream(incompletePath, state.DownloadedBytes == 0L ? FileMode.Create : FileMode.Open, FileAccess.Write, FileShare.None))
         {
           if (state.DownloadedBytes > 0L)
-            this.logger.LogInformation("Resuming installer download: URL {Url}, offset {Offset}", (object) url, (object) state.DownloadedBytes);
+            this.logger.LogInformation("Resuming installer download: URL {Url}, offset {Offset}", url, state.DownloadedBytes);
           byte[] buffer = new byte[DownloadChunkSizeBytes];
           long downloadedBytes = state.DownloadedBytes;
           long? totalBytes = state.TotalBytes;
           // Loops until the total is known from the first response and every byte has been
           // written.
-          while (!totalBytes.HasValue || downloadedBytes < totalBytes.GetValueOrDefault() && totalBytes.HasValue)
+          while (!totalBytes.HasValue || downloadedBytes < totalBytes)
           {
             bool downloaded = false;
             for (int attempt = 1; attempt <= DownloadChunkMaxAttempts; ++attempt)
             {
               try
               {
-                InstallerDownloader.DownloadChunk chunk = await this.DownloadChunkAsync(url, fileStream, downloadedBytes, totalBytes, buffer, cancellationToken);
+                DownloadChunk chunk = await this.DownloadChunkAsync(url, fileStream, downloadedBytes, totalBytes, buffer, cancellationToken);
                 if (!totalBytes.HasValue)
-                  totalBytes = new long?(chunk.TotalBytes);
+                  totalBytes = chunk.TotalBytes;
                 downloadedBytes += chunk.Length;
                 // Flushes to disk before the state file is written, so the state never claims more
                 // bytes than are stored.
                 fileStream.Flush(true);
-                state = new InstallerDownloader.InstallerDownloadState(signature, totalBytes, downloadedBytes);
-                File.WriteAllText(statePath, JsonSerializer.Serialize<InstallerDownloader.InstallerDownloadState>(state, InstallerDownloader.DownloadStateJsonSerializerOptions));
+                state = new InstallerDownloadState(signature, totalBytes, downloadedBytes);
+                File.WriteAllText(statePath, JsonSerializer.Serialize(state, DownloadStateJsonSerializerOptions));
                 downloaded = true;
                 break;
               }
-              catch (InstallerDownloader.InstallerContentChangedException)
+              catch (InstallerContentChangedException)
               {
                 // A length change is not retried; the outer handler deletes the partial files so
                 // the next run starts over.
@@ -200,18 +198,18 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
                 // Drops any bytes of the interrupted chunk so the file length matches the last
                 // saved state.
                 fileStream.SetLength(downloadedBytes);
-                this.logger.LogInformation("Installer download cancelled: URL {Url}, offset {Offset}", (object) url, (object) downloadedBytes);
+                this.logger.LogInformation("Installer download cancelled: URL {Url}, offset {Offset}", url, downloadedBytes);
                 return false;
               }
               catch (Exception ex)
               {
                 fileStream.SetLength(downloadedBytes);
-                this.logger.LogError(ex, "Installer chunk download failed: URL {Url}, range {Start}-{End}, attempt {Attempt}/{MaxAttempts}", (object) url, (object) downloadedBytes, (object) (downloadedBytes + DownloadChunkSizeBytes - 1L), (object) attempt, (object) DownloadChunkMaxAttempts);
+                this.logger.LogError(ex, "Installer chunk download failed: URL {Url}, range {Start}-{End}, attempt {Attempt}/{MaxAttempts}", url, downloadedBytes, downloadedBytes + DownloadChunkSizeBytes - 1L, attempt, DownloadChunkMaxAttempts);
                 if (attempt < DownloadChunkMaxAttempts)
                 {
                   // Back-off of 2 s then 4 s between the three attempts; there is no wait after
                   // the last one.
-                  TimeSpan delay = TimeSpan.FromSeconds((double) (attempt * 2));
+                  TimeSpan delay = TimeSpan.FromSeconds(attempt * 2);
                   await Task.Delay(delay, cancellationToken);
                 }
               }
@@ -222,26 +220,26 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
           return true;
         }
       }
-      catch (InstallerDownloader.InstallerContentChangedException ex)
+      catch (InstallerContentChangedException ex)
       {
-        InstallerDownloader.DeleteIncompleteInstaller(incompletePath, statePath);
-        this.logger.LogWarning((Exception) ex, "Installer content changed while downloading: URL {Url}, destination {DestinationPath}", (object) url, (object) destinationPath);
+        DeleteIncompleteInstaller(incompletePath, statePath);
+        this.logger.LogWarning(ex, "Installer content changed while downloading: URL {Url}, destination {DestinationPath}", url, destinationPath);
         return false;
       }
       catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
       {
-        this.logger.LogInformation("Installer download cancelled: URL {Url}", (object) url);
+        this.logger.LogInformation("Installer download cancelled: URL {Url}", url);
         return false;
       }
       catch (Exception ex)
       {
-        this.logger.LogError(ex, "Installer download failed: URL {Url}, destination {DestinationPath}", (object) url, (object) destinationPath);
+        this.logger.LogError(ex, "Installer download failed: URL {Url}, destination {DestinationPath}", url, destinationPath);
         return false;
       }
     }
 
     /// <summary>Скачивает очередную часть установщика и дописывает её в файл, с которым работает закачка.</summary>
-    private async Task<InstallerDownloader.DownloadChunk> DownloadChunkAsync(
+    private async Task<DownloadChunk> DownloadChunkAsync(
       Uri url,
       FileStream destination,
       long offset,
@@ -252,42 +250,42 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, url))
       {
         // Requests offset..offset+4194303; the server clips the end at the file's last byte.
-        request.Headers.Range = new RangeHeaderValue(new long?(offset), new long?(offset + DownloadChunkSizeBytes - 1L));
+        request.Headers.Range = new RangeHeaderValue(offset, offset + DownloadChunkSizeBytes - 1L);
         HttpResponseMessage response = await this.installerHttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         try
         {
           // A 200 with the whole file would be written at the wrong offset, so only 206 is
           // accepted.
           if (response.StatusCode != HttpStatusCode.PartialContent)
-            throw new HttpRequestException(string.Format("Expected HTTP 206 Partial Content, received {0} {1}.", (object) (int) response.StatusCode, (object) response.ReasonPhrase));
+            throw new HttpRequestException(string.Format("Expected HTTP 206 Partial Content, received {0} {1}.", (int) response.StatusCode, response.ReasonPhrase));
           ContentRangeHeaderValue contentRange = response.Content.Headers.ContentRange;
           if (contentRange == null || contentRange.From != offset || !contentRange.To.HasValue || !contentRange.Length.HasValue)
             throw new InvalidDataException("Response must contain a complete Content-Range header.");
           long totalBytes = contentRange.Length.Value;
           if (expectedTotalBytes.HasValue && expectedTotalBytes.Value != totalBytes)
-            throw new InstallerDownloader.InstallerContentChangedException(expectedTotalBytes.Value, totalBytes);
+            throw new InstallerContentChangedException(expectedTotalBytes.Value, totalBytes);
           long chunkLength = contentRange.To.Value - offset + 1L;
           // For example, a 10,000,000-byte file at offset 8,388,608 must end at byte 9,999,999,
           // giving a 1,611,392-byte chunk.
           long expectedEnd = Math.Min(offset + DownloadChunkSizeBytes - 1L, totalBytes - 1L);
           if (chunkLength <= 0L || chunkLength > DownloadChunkSizeBytes || contentRange.To.Value != expectedEnd)
-            throw new InvalidDataException(string.Format("Unexpected Content-Range: {0}.", (object) contentRange));
+            throw new InvalidDataException(string.Format("Unexpected Content-Range: {0}.", contentRange));
           // Writes at the requested offset, not at the stream's current position.
           destination.Position = offset;
           using (Stream stream = await response.Content.ReadAsStreamAsync())
           {
             int written = 0;
-            while ((long) written < chunkLength)
+            while (written < chunkLength)
             {
-              int read = await stream.ReadAsync(buffer, 0, (int) Math.Min((long) buffer.Length, chunkLength - (long) written), cancellationToken);
+              int read = await stream.ReadAsync(buffer, 0, (int) Math.Min(buffer.Length, chunkLength - written), cancellationToken);
               // A stream that ends early throws, and the retry loop truncates back to the saved
               // length.
               if (read == 0)
-                throw new EndOfStreamException(string.Format("Response ended after {0} of {1} bytes.", (object) written, (object) chunkLength));
+                throw new EndOfStreamException(string.Format("Response ended after {0} of {1} bytes.", written, chunkLength));
               await destination.WriteAsync(buffer, 0, read, cancellationToken);
               written += read;
             }
-            return new InstallerDownloader.DownloadChunk(totalBytes, chunkLength);
+            return new DownloadChunk(totalBytes, chunkLength);
           }
         }
         finally
@@ -301,23 +299,23 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     /// Returns a fresh state when neither file exists, null when only one exists or the state
     /// cannot be trusted, otherwise the saved state.
     /// </summary>
-    private static InstallerDownloader.InstallerDownloadState LoadDownloadState(
+    private static InstallerDownloadState LoadDownloadState(
       string signature,
       string incompletePath,
       string statePath)
     {
       if (!File.Exists(incompletePath) && !File.Exists(statePath))
-        return new InstallerDownloader.InstallerDownloadState(signature, new long?(), 0L);
+        return new InstallerDownloadState(signature, null, 0L);
       if (!File.Exists(incompletePath) || !File.Exists(statePath))
-        return (InstallerDownloader.InstallerDownloadState) null;
-      InstallerDownloader.InstallerDownloadState state = InstallerDownloader.ReadDownloadState(statePath);
+        return null;
+      InstallerDownloadState state = ReadDownloadState(statePath);
       // A null TotalBytes reads as 0 here, so a saved state with no total is accepted only when
       // DownloadedBytes is 0.
       if (state == null || state.Signature != signature || state.DownloadedBytes < 0L || state.TotalBytes.GetValueOrDefault() < state.DownloadedBytes)
-        return (InstallerDownloader.InstallerDownloadState) null;
+        return null;
       long length = new FileInfo(incompletePath).Length;
       if (length < state.DownloadedBytes)
-        return (InstallerDownloader.InstallerDownloadState) null;
+        return null;
       // Bytes past the saved count were never recorded as complete, so they are cut off before
       // resuming.
       if (length > state.DownloadedBytes)
@@ -330,19 +328,19 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       return state;
     }
 
-    private static InstallerDownloader.InstallerDownloadState ReadDownloadState(
+    private static InstallerDownloadState ReadDownloadState(
       string statePath)
     {
       if (!File.Exists(statePath))
-        return (InstallerDownloader.InstallerDownloadState) null;
+        return null;
       try
       {
         // Only bad JSON is caught; I/O errors from reading the file reach the caller.
-        return JsonSerializer.Deserialize<InstallerDownloader.InstallerDownloadState>(File.ReadAllText(statePath));
+        return JsonSerializer.Deserialize<InstallerDownloadState>(File.ReadAllText(statePath));
       }
       catch (JsonException)
       {
-        return (InstallerDownloader.InstallerDownloadState) null;
+        return null;
       }
     }
 
@@ -398,7 +396,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     private sealed class InstallerContentChangedException : IOException
     {
       public InstallerContentChangedException(long expectedTotalBytes, long actualTotalBytes)
-        : base(string.Format("Installer length changed from {0} to {1}.", (object) expectedTotalBytes, (object) actualTotalBytes))
+        : base(string.Format("Installer length changed from {0} to {1}.", expectedTotalBytes, actualTotalBytes))
       {
       }
     }
