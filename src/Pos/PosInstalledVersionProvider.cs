@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         if (posInstallationInfo != null)
           return posInstallationInfo;
       }
-      this.logger.LogInformation("No matching Pos installation was found via Windows Installer. upgradeCode={UpgradeCode}.", (object) "90380b68-1490-479a-b53b-28b12d3b0531");
+      this.logger.LogInformation("No matching Pos installation was found via Windows Installer. upgradeCode={UpgradeCode}.", GlobalConst.PosMsiUpgradeCode);
       return this.TryGetFromServicesRegistry();
     }
 
@@ -41,37 +41,37 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     {
       try
       {
-        return MsiApi.GetRelatedProducts(Guid.Parse("90380b68-1490-479a-b53b-28b12d3b0531")).ToArray<Guid>();
+        return MsiApi.GetRelatedProducts(Guid.Parse(GlobalConst.PosMsiUpgradeCode)).ToArray();
       }
       catch (Win32Exception ex)
       {
-        this.logger.LogWarning((Exception) ex, "Failed to enumerate Windows Installer products by UpgradeCode. upgradeCode={UpgradeCode}.", (object) "90380b68-1490-479a-b53b-28b12d3b0531");
+        this.logger.LogWarning(ex, "Failed to enumerate Windows Installer products by UpgradeCode. upgradeCode={UpgradeCode}.", GlobalConst.PosMsiUpgradeCode);
         return Array.Empty<Guid>();
       }
     }
 
     private PosInstallationInfo TryGetInstalled(Guid productCode)
     {
-      string msiProperty1 = this.TryGetMsiProperty(productCode, "VersionString");
-      if (msiProperty1 != null)
+      string versionString = this.TryGetMsiProperty(productCode, "VersionString");
+      if (versionString != null)
       {
-        string msiProperty2 = this.TryGetMsiProperty(productCode, "Publisher");
-        Version result;
+        string publisher = this.TryGetMsiProperty(productCode, "Publisher");
+        Version version;
         // A product is used only when both properties are readable and the version string parses.
-        if (msiProperty2 != null && System.Version.TryParse(msiProperty1, out result))
+        if (publisher != null && System.Version.TryParse(versionString, out version))
         {
           // A publisher with no brand profile stops detection for this product, so the next
           // product code is tried.
-          BrandProfile brandProfile = this.brandFactory.TryGetByPublisher(msiProperty2);
+          BrandProfile brandProfile = this.brandFactory.TryGetByPublisher(publisher);
           if (brandProfile == null)
           {
-            this.logger.LogWarning("MSI product rejected: unrecognized Publisher. productCode={ProductCode}, publisher={Publisher}.", (object) productCode, (object) msiProperty2);
-            return (PosInstallationInfo) null;
+            this.logger.LogWarning("MSI product rejected: unrecognized Publisher. productCode={ProductCode}, publisher={Publisher}.", productCode, publisher);
+            return null;
           }
-          return new PosInstallationInfo(brandProfile.Brand, result, brandProfile.ServiceName);
+          return new PosInstallationInfo(brandProfile.Brand, version, brandProfile.ServiceName);
         }
       }
-      return (PosInstallationInfo) null;
+      return null;
     }
 
     private string TryGetMsiProperty(Guid productCode, string property)
@@ -82,8 +82,8 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       }
       catch (Win32Exception ex)
       {
-        this.logger.LogError((Exception) ex, "Failed to read MSI property. productCode={ProductCode}, property={Property}.", (object) productCode, (object) property);
-        return (string) null;
+        this.logger.LogError(ex, "Failed to read MSI property. productCode={ProductCode}, property={Property}.", productCode, property);
+        return null;
       }
     }
 
@@ -91,7 +91,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     {
       // Brands are tried in enum declaration order, and the first one whose service executable has
       // a parseable version is returned.
-      foreach (Brand brand in (Brand[]) Enum.GetValues(typeof (Brand)))
+      foreach (Brand brand in Enum.GetValues(typeof (Brand)))
       {
         try
         {
@@ -102,30 +102,30 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
             if (hostExecutablePath != null)
             {
               Version fileVersion = this.GetFileVersion(hostExecutablePath);
-              if ((object) fileVersion != null)
+              if (fileVersion != null)
                 return new PosInstallationInfo(brand, fileVersion, brandProfile.ServiceName);
             }
           }
         }
         catch (Exception ex)
         {
-          this.logger.LogWarning(ex, "Failed to detect Pos installation via the service registry. brand={Brand}.", (object) brand);
+          this.logger.LogWarning(ex, "Failed to detect Pos installation via the service registry. brand={Brand}.", brand);
         }
       }
-      return (PosInstallationInfo) null;
+      return null;
     }
 
     private string GetServiceHostExecutablePath(string serviceName)
     {
       using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + serviceName))
       {
-        string str = registryKey?.GetValue("ImagePath") as string;
-        if (string.IsNullOrWhiteSpace(str))
+        string imagePath = registryKey?.GetValue("ImagePath") as string;
+        if (string.IsNullOrWhiteSpace(imagePath))
         {
           this.logger.LogInformation("Service ImagePath is missing. service=" + serviceName + ".");
-          return (string) null;
+          return null;
         }
-        string executablePath = PosInstalledVersionProvider.ExtractExecutablePath(str);
+        string executablePath = ExtractExecutablePath(imagePath);
         this.logger.LogInformation("Service host path resolved: service=" + serviceName + ", path=" + executablePath + ".");
         return executablePath;
       }
@@ -137,12 +137,12 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     /// </summary>
     private static string ExtractExecutablePath(string imagePath)
     {
-      string str = (imagePath ?? string.Empty).Trim();
-      if (!str.StartsWith("\"", StringComparison.Ordinal))
-        return str;
-      int num = str.IndexOf('"', 1);
+      string trimmedPath = (imagePath ?? string.Empty).Trim();
+      if (!trimmedPath.StartsWith("\"", StringComparison.Ordinal))
+        return trimmedPath;
+      int closingQuoteIndex = trimmedPath.IndexOf('"', 1);
       // With no closing quote the trimmed text is returned unchanged.
-      return num <= 0 ? str : str.Substring(1, num - 1);
+      return closingQuoteIndex <= 0 ? trimmedPath : trimmedPath.Substring(1, closingQuoteIndex - 1);
     }
 
     private Version GetFileVersion(string exePath)
@@ -150,13 +150,13 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       try
       {
         string fileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(exePath).FileVersion;
-        Version result;
-        return !string.IsNullOrWhiteSpace(fileVersion) && System.Version.TryParse(fileVersion, out result) ? result : (Version) null;
+        Version version;
+        return !string.IsNullOrWhiteSpace(fileVersion) && System.Version.TryParse(fileVersion, out version) ? version : null;
       }
       catch (Exception ex)
       {
-        this.logger.LogError(ex, "Failed to read host FileVersion. path={ExePath}.", (object) exePath);
-        return (Version) null;
+        this.logger.LogError(ex, "Failed to read host FileVersion. path={ExePath}.", exePath);
+        return null;
       }
     }
   }
