@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Brarovo.Front.Api.LoyaltyPosAssistant.Interfaces;
 using Brarovo.Front.Api.LoyaltyPosAssistant.Models;
 using Brarovo.Front.Api.LoyaltyPosAssistant.Service.EntityStorage;
+using Brarovo.Front.Api.LoyaltyPosAssistant.Service.Project;
 
 namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos;
 
@@ -29,7 +30,7 @@ public sealed class BizClient :IBizClient
     {
         var baseAddress = bizEndpointProvider.GetMainServerAddress();
         var crmId = hostContext.CrmId;
-        var updateUrl = new UriTemplate("/api/0/synchronize/getPosUpdateInfo?crmId={CrmId}")
+        var updateUrl = new UriTemplate(GlobalConst.GetPosUpdateInfoMethodTemplate)
             .BindByPosition(baseAddress, crmId.ToString());
 
         logger.LogInformation(

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.Logging;
 using Brarovo.Front.Api.LoyaltyPosAssistant.Service.EntityStorage;
+using Brarovo.Front.Api.LoyaltyPosAssistant.Service.Project;
 
 namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
 {
@@ -22,12 +23,12 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     public Uri GetInstallerUrl()
     {
       Uri mainServerAddress = this.bizEndpointProvider.GetMainServerAddress();
-      UriTemplate uriTemplate = new UriTemplate("/en-GB/About/DownloadPosInstaller?useRc=False");
+      UriTemplate uriTemplate = new UriTemplate(GlobalConst.InstallerUrlPathTemplate);
       // No template variables are bound, so the result is the base address combined with the fixed
       // path.
-      Uri uri2 = uriTemplate.BindByPosition(mainServerAddress, Array.Empty<string>());
-      this.logger.LogInformation("GetInstallerUrl: result={Result}.", (object) uri2);
-      return uri2;
+      Uri installerUrl = uriTemplate.BindByPosition(mainServerAddress);
+      this.logger.LogInformation("GetInstallerUrl: result={Result}.", installerUrl);
+      return installerUrl;
     }
   }
 }
