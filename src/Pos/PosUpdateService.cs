@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
     /// false on any failure.
     /// </summary>
     public async Task<bool> CheckAndUpdateIfNeededAsync(
-      CancellationToken cancellationToken = default (CancellationToken))
+      CancellationToken cancellationToken = default)
     {
       this.logger.LogInformation("Searching installed Pos.");
       PosInstallationInfo posInfo = this.posInstalledVersionProvider.GetInstalled();
@@ -55,14 +55,14 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         return true;
       }
       // Only versions inside the configured range are upgraded.
-      if (!PosUpdateService.IsInBlacklist(posInfo.Version))
+      if (!IsInBlacklist(posInfo.Version))
       {
-        this.logger.LogInformation("Pos version {Version} is out of range, exiting.", (object) posInfo.Version);
+        this.logger.LogInformation("Pos version {Version} is out of range, exiting.", posInfo.Version);
         return true;
       }
-      this.logger.LogInformation("Pos version {Version} is in blacklist range, updating.", (object) posInfo.Version);
+      this.logger.LogInformation("Pos version {Version} is in blacklist range, updating.", posInfo.Version);
       Uri installerUrl = this.installerUrlProvider.GetInstallerUrl();
-      this.logger.LogInformation("Installer URL resolved: {InstallerUrl}.", (object) installerUrl);
+      this.logger.LogInformation("Installer URL resolved: {InstallerUrl}.", installerUrl);
       this.logger.LogInformation("Requesting installer signature and update time.");
       PosUpdateInfo updateInfo = await this.bizClient.GetPosUpdateInfoAsync(cancellationToken);
       if (updateInfo == null)
@@ -84,7 +84,7 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
       TimeSpan delay = (localToday + timeOfDay).ToUniversalTime() - utcNow;
       if (delay > TimeSpan.Zero)
       {
-        this.logger.LogInformation("Update scheduled: utcTimeToUpdate={UtcTimeToUpdate:O}, delay={Delay}.", (object) utcTimeToUpdate, (object) delay);
+        this.logger.LogInformation("Update scheduled: utcTimeToUpdate={UtcTimeToUpdate:O}, delay={Delay}.", utcTimeToUpdate, delay);
         try
         {
           await this.timeService.DelayAsync(delay, cancellationToken);
@@ -107,13 +107,13 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         if (installerPath == null)
           return false;
       }
-      else if (delay < -PosUpdateService.AcceptableDelay && !this.hostContext.IsFirstRunToday)
+      else if (delay < -AcceptableDelay && !this.hostContext.IsFirstRunToday)
       {
         return false;
       }
       this.logger.LogInformation("Starting installer execution.");
-      bool updateSucceeded = await this.updateExecutor.ExecutePreparedInstallerAsync(installerPath, installerSignature, "/quiet /norestart", cancellationToken);
-      this.logger.LogInformation("Update executor completed: success={Success}.", (object) updateSucceeded);
+      bool updateSucceeded = await this.updateExecutor.ExecutePreparedInstallerAsync(installerPath, installerSignature, GlobalConst.PosInstallerArguments, cancellationToken);
+      this.logger.LogInformation("Update executor completed: success={Success}.", updateSucceeded);
       if (updateSucceeded)
       {
         this.LogInstalledVersionAfterUpdate(posInfo.Version);
@@ -135,15 +135,15 @@ namespace Brarovo.Front.Api.LoyaltyPosAssistant.Service.Pos
         PosInstallationInfo posInstallationInfo = this.posInstalledVersionProvider.GetInstalled();
         if (posInstallationInfo == null)
         {
-          this.logger.LogWarning("Pos not detected after successful update; version before update was {Version}.", (object) versionBeforeUpdate);
+          this.logger.LogWarning("Pos not detected after successful update; version before update was {Version}.", versionBeforeUpdate);
         }
         else
         {
           Version version = posInstallationInfo.Version;
           if (version == versionBeforeUpdate)
-            this.logger.LogWarning("Pos version did not change after update: version={Version}.", (object) version);
+            this.logger.LogWarning("Pos version did not change after update: version={Version}.", version);
           else
-            this.logger.LogInformation("Pos updated: previousVersion={PreviousVersion}, newVersion={NewVersion}.", (object) versionBeforeUpdate, (object) version);
+            this.logger.LogInformation("Pos updated: previousVersion={PreviousVersion}, newVersion={NewVersion}.", versionBeforeUpdate, version);
         }
       }
       catch (Exception ex)
